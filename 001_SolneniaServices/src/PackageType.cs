@@ -17,6 +17,8 @@ namespace Solnenia.Services
 
 		Library=6,
 
-		Manifest=7
+		Manifest=7,
+
+		LibraryUpdater=8
 	}
 }

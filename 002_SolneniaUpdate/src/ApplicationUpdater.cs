@@ -112,7 +112,7 @@ namespace Solnenia.Update
 		/// </summary>
 		public bool IsUpdateNeeded()
 		{
-            if (ComplexCheckNeedUpdate())
+            if (_ensureSubscriptions.Count > 0 || ComplexCheckNeedUpdate())
                 return true;
 
             //always ensure services were running, if an update has happened earlier, they might be down
@@ -492,12 +492,12 @@ namespace Solnenia.Update
         }
         private void CopyRootDownloadedFiles()
         {
-            if (GetFilteredDownloadFileList(PackageType.UpdaterFiles).Length == 0)
+            if (GetFilteredDownloadFileList(PackageType.Root).Length == 0)
                 return;
 
             try
             {
-                foreach (string file in GetFilteredDownloadFileList(PackageType.UpdaterFiles))
+                foreach (string file in GetFilteredDownloadFileList(PackageType.Root))
                 {
                     FileInfo info = new FileInfo(CombineWithin(_config.Updater.TempDirectory, file));
                     if (info.Exists)
@@ -935,7 +935,7 @@ namespace Solnenia.Update
             {
                 if (_config.ModuleSubscriptions.ContainsKey(module.Name) && module.Version == _config.ModuleSubscriptions[module.Name].InstalledVersion)
                 {
-                    if(module.Type == PackageType.Updater || module.Type == PackageType.LibraryUpdater)
+                    if(module.Type == PackageType.Core || module.Type == PackageType.LibraryUpdater)
                     {
                         foreach (FileConfig fileInfo in module.Files)
                         {
@@ -1064,7 +1064,7 @@ namespace Solnenia.Update
         {
             foreach (ModulePackage module in _manifest.Modules)
             {
-                if(module.Type == PackageType.Updater || module.Type == PackageType.UpdaterFiles)
+                if(module.Type == PackageType.Core || module.Type == PackageType.Root)
                     if (!_config.ModuleSubscriptions.ContainsKey(module.Name))
                     {
                         SubscriptionSettings s = new SubscriptionSettings();
@@ -1076,7 +1076,7 @@ namespace Solnenia.Update
             }
             foreach (ServicePackage service in _manifest.Services)
             {
-                if(service.Type == PackageType.Updater)
+                if(service.Type == PackageType.Core)
                     if (!_config.ServiceSubscriptions.ContainsKey(service.Name))
                     {
                         SubscriptionSettings s = new SubscriptionSettings();
