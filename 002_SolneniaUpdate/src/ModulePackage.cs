@@ -4,7 +4,7 @@ using Solnenia.Services;
 namespace Solnenia.Update
 {
 	/// <summary>
-	/// A module in the manifest: files that are not a service.
+	/// A module in the manifest, and what a service package has in common with it.
 	/// </summary>
 	public class ModulePackage
 	{
@@ -15,7 +15,7 @@ namespace Solnenia.Update
 		private FileConfig[] _files = new FileConfig[0];
 
 		/// <summary>
-		/// The module's name.
+		/// The package's name; a service's is the name its config gives.
 		/// </summary>
 		[XmlAttribute("name")]
 		public string Name
@@ -35,7 +35,7 @@ namespace Solnenia.Update
 		}
 
 		/// <summary>
-		/// The version of the module's files.
+		/// The version of the package's files.
 		/// </summary>
 		[XmlAttribute("version")]
 		public string Version
@@ -55,7 +55,7 @@ namespace Solnenia.Update
 		}
 
 		/// <summary>
-		/// The module's files.
+		/// The package's files.
 		/// </summary>
 		[XmlArray("files")]
 		[XmlArrayItem("file")]

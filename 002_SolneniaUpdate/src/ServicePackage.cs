@@ -1,50 +1,14 @@
 using System.Xml.Serialization;
-using Solnenia.Services;
 
 namespace Solnenia.Update
 {
 	/// <summary>
-	/// A service in the manifest; its first file is the service's executable.
+	/// A service in the manifest: a package whose first file is the service's executable.
 	/// </summary>
-	public class ServicePackage
+	public class ServicePackage : ModulePackage
 	{
-		private string _name;
-		private string _displayName;
-		private string _version;
 		private int _port;
-		private PackageType _type;
-		private FileConfig[] _files = new FileConfig[0];
 		private SettingConfig[] _settings = new SettingConfig[0];
-
-		/// <summary>
-		/// The service's name, as its config names it.
-		/// </summary>
-		[XmlAttribute("name")]
-		public string Name
-		{
-			get { return _name; }
-			set { _name = value; }
-		}
-
-		/// <summary>
-		/// The name shown to users.
-		/// </summary>
-		[XmlAttribute("displayName")]
-		public string DisplayName
-		{
-			get { return _displayName; }
-			set { _displayName = value; }
-		}
-
-		/// <summary>
-		/// The version of the service's files.
-		/// </summary>
-		[XmlAttribute("version")]
-		public string Version
-		{
-			get { return _version; }
-			set { _version = value; }
-		}
 
 		/// <summary>
 		/// The port the service listens on.
@@ -54,27 +18,6 @@ namespace Solnenia.Update
 		{
 			get { return _port; }
 			set { _port = value; }
-		}
-
-		/// <summary>
-		/// The kind of package.
-		/// </summary>
-		[XmlAttribute("type")]
-		public PackageType Type
-		{
-			get { return _type; }
-			set { _type = value; }
-		}
-
-		/// <summary>
-		/// The service's files.
-		/// </summary>
-		[XmlArray("files")]
-		[XmlArrayItem("file")]
-		public FileConfig[] Files
-		{
-			get { return _files; }
-			set { _files = value; }
 		}
 
 		/// <summary>
