@@ -63,15 +63,17 @@ namespace Solnenia.Services {
         }
 
         /// <summary>
-        /// Loads the file lazily on first access. The null check sits outside the lock, so two
-        /// threads that arrive together may each call Init, and the last one to finish wins.
+        /// Loads the file lazily on first access. The check and the read share the lock with
+        /// Reset and Init, so a reset between them cannot leave the section null.
         /// </summary>
         public static SolneniaConfiguration LocalSettings {
             get {
-                if (_solneniaSection == null)
-                    Init();
+                lock (_impLock) {
+                    if (_solneniaSection == null)
+                        Init();
 
-                return _solneniaSection.ConfigurationInfo;
+                    return _solneniaSection.ConfigurationInfo;
+                }
             }
         }
 
@@ -81,7 +83,9 @@ namespace Solnenia.Services {
         public static void Reset() {
             // Does not touch the file. The next LocalSettings read rereads it and returns a new
             // instance, while callers that still hold the old instance keep their stale copy.
-            _solneniaSection = null;
+            lock (_impLock) {
+                _solneniaSection = null;
+            }
         }
 
         /// <summary>

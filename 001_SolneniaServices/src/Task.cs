@@ -16,6 +16,7 @@ namespace Solnenia.Services
 		private string _taskKey;
 		private TaskFeedback _feedback;
 		private bool _cancellationPending;
+		private Thread _runThread;
 
 		/// <summary>
 		/// The work of one tick. A field, so that it can be tested for null from outside.
@@ -58,20 +59,29 @@ namespace Solnenia.Services
 
 		/// <summary>
 		/// Runs one tick on a new thread under the task key, with the arguments; its progress is
-		/// followed through TaskManagerBroker.
+		/// followed through TaskManagerBroker. The task holds one run at a time, so a run is
+		/// refused while the last one's tick is still going.
 		/// </summary>
 		public void RunAsync(string taskKey, object[] arguments)
 		{
-			TaskProgress progress = new TaskProgress();
-			progress.TaskKey = taskKey;
-			progress.ServerTask = this;
-			progress.State = TaskProgressState.InProgress;
-			TaskManager.RegisterTaskStart(progress);
-			_taskKey = taskKey;
-			_arguments = arguments;
-			_feedback = new TaskFeedback(taskKey);
-			_cancellationPending = false;
-			new Thread(new ThreadStart(RunTickCycle)).Start();
+			lock (this)
+			{
+				if (_runThread != null && _runThread.IsAlive)
+				{
+					throw new Exception("This task is currently in progress, please try again later.");
+				}
+				TaskProgress progress = new TaskProgress();
+				progress.TaskKey = taskKey;
+				progress.ServerTask = this;
+				progress.State = TaskProgressState.InProgress;
+				TaskManager.RegisterTaskStart(progress);
+				_taskKey = taskKey;
+				_arguments = arguments;
+				_feedback = new TaskFeedback(taskKey);
+				_cancellationPending = false;
+				_runThread = new Thread(new ThreadStart(RunTickCycle));
+				_runThread.Start();
+			}
 		}
 
 		private void RunTickCycle()

@@ -264,7 +264,7 @@ namespace Solnenia.Services
                     progress.ProgressDescription = message;
 
                     //Record Progress to Task History
-                    AppendToFeedbackHistory("Error: " + message, progress);
+                    AppendToFeedbackHistory("Cancelled: " + message, progress);
 
                     // Report
                     OnProgressUpdate(progress);

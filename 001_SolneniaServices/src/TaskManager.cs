@@ -171,10 +171,7 @@ namespace Solnenia.Services
 			{
 				_aLive = true;
 			}
-			else
-			{
-				Initialize();
-			}
+			Initialize();
 		}
 
 		static TaskManager()
@@ -356,6 +353,7 @@ namespace Solnenia.Services
 			catch(Exception ex)
 			{
 				LogManager.WriteCriticalError(ex, "Error starting service: {0}",ServiceName);
+				throw;
 			}
 		}
 
@@ -490,11 +488,14 @@ namespace Solnenia.Services
 		public static void ClearTaskProgress(int maxMinutesToKeep)
 		{
 			List<string> itemAddedForRemoval = new List<string>();
-			foreach(TaskHistory item in _taskHistoryList.Values)
+			lock(_taskHistoryList)
 			{
-				if(item.CreatedDate < DateTime.Now.AddMinutes(-maxMinutesToKeep))
+				foreach(TaskHistory item in _taskHistoryList.Values)
 				{
-					itemAddedForRemoval.Add(item.TaskKey);
+					if(item.CreatedDate < DateTime.Now.AddMinutes(-maxMinutesToKeep))
+					{
+						itemAddedForRemoval.Add(item.TaskKey);
+					}
 				}
 			}
 			if(itemAddedForRemoval.Count>0)
@@ -541,15 +542,18 @@ namespace Solnenia.Services
 		private static void CleanupOldHistoryItems(TaskProgress progress)
 		{
 			List<int> itemAddedForRemoval = new List<int>();
-			foreach(TaskHistory item in _taskHistoryList.Values)
+			lock(_taskHistoryList)
 			{
-				if(item.TaskKey==progress.TaskKey)
+				foreach(TaskHistory item in _taskHistoryList.Values)
 				{
-					itemAddedForRemoval.Add(item.TaskHistoryID);
-				}
-				else if(item.CreatedDate < DateTime.Now.AddHours(-48))
-				{
-					itemAddedForRemoval.Add(item.TaskHistoryID);
+					if(item.TaskKey==progress.TaskKey)
+					{
+						itemAddedForRemoval.Add(item.TaskHistoryID);
+					}
+					else if(item.CreatedDate < DateTime.Now.AddHours(-48))
+					{
+						itemAddedForRemoval.Add(item.TaskHistoryID);
+					}
 				}
 			}
 			if(itemAddedForRemoval.Count>0)
@@ -628,7 +632,7 @@ namespace Solnenia.Services
 				if(_taskProgressList.ContainsKey(taskKey))
 				{
 					object servTask = _taskProgressList[taskKey].ServerTask;
-					if(servTask!=null)
+					if(servTask!=null && _taskProgressList[taskKey].State==TaskProgressState.InProgress)
 					{
 						((Task)servTask).CancelAsync();					
 					}
@@ -638,18 +642,24 @@ namespace Solnenia.Services
 
 		protected internal static TaskProgress GetTaskProgress(string taskKey)
 		{
-			if(_taskProgressList.ContainsKey(taskKey))
+			lock(_taskProgressList)
 			{
-				return _taskProgressList[taskKey];
+				if(_taskProgressList.ContainsKey(taskKey))
+				{
+					return _taskProgressList[taskKey];
+				}
 			}
 			return null;
 		}
 
 		protected internal static TaskProgress[] GetTaskProgressList()
 		{
-			TaskProgress[] myRet= new TaskProgress[_taskProgressList.Count];
-			_taskProgressList.Values.CopyTo(myRet,0);
-			return myRet;
+			lock(_taskProgressList)
+			{
+				TaskProgress[] myRet= new TaskProgress[_taskProgressList.Count];
+				_taskProgressList.Values.CopyTo(myRet,0);
+				return myRet;
+			}
 		}
 
 		protected internal static TaskHistory GetTaskHistory(int taskHistoryID)

@@ -157,11 +157,12 @@ namespace Solnenia.Services
 
 			if(StartAfterInstall)
 			{
-				ServiceController controller = new ServiceController(serviceInstaller.ServiceName);
-
-				if(controller != null && controller.Status == ServiceControllerStatus.Stopped )
+				using(ServiceController controller = new ServiceController(serviceInstaller.ServiceName))
 				{
-					controller.Start();
+					if(controller != null && controller.Status == ServiceControllerStatus.Stopped )
+					{
+						controller.Start();
+					}
 				}
 			}
 		}

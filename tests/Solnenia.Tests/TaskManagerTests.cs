@@ -59,7 +59,10 @@ public class TaskManagerTests
 			Assert.Contains(managerEx.GetTaskProgressList(), delegate(TaskProgress p) { return p.TaskKey == "count"; });
 
 			counter.RunAsync("cancel", new object[] { 50 });
+			Assert.Throws<Exception>(delegate { counter.RunAsync("other", new object[] { 3 }); });
+			manager.CancelAsyncTask("count");
 			Thread.Sleep(500);
+			Assert.Equal(TaskProgressState.InProgress, manager.GetAsyncTaskProgress("cancel").State);
 			manager.CancelAsyncTask("cancel");
 			Assert.Equal(TaskProgressState.Cancelled, WaitForEnd(manager, "cancel").State);
 
@@ -79,6 +82,58 @@ public class TaskManagerTests
 		int ticks = File.ReadAllText(log).Split(new string[] { "Task Loop ticked" }, StringSplitOptions.None).Length;
 		Thread.Sleep(2500);
 		Assert.Equal(ticks, File.ReadAllText(log).Split(new string[] { "Task Loop ticked" }, StringSplitOptions.None).Length);
+	}
+
+	[Fact]
+	public void AStartWithNeitherPortFreeFails()
+	{
+		TcpListener blocker = new TcpListener(IPAddress.Any, 9190);
+		TcpListener alternate = new TcpListener(IPAddress.Any, 9191);
+		blocker.Start();
+		alternate.Start();
+		try
+		{
+			Exception failed = Assert.Throws<Exception>(delegate { new TaskManager().DebugStartService(); });
+			Assert.Equal("Error registering channel on port: 9191", failed.Message);
+		}
+		finally
+		{
+			blocker.Stop();
+			alternate.Stop();
+		}
+	}
+
+	[Fact]
+	public void TaskStartsFromSeveralThreadsAreAllRegistered()
+	{
+		Exception failure = null;
+		Thread[] threads = new Thread[4];
+		for (int t = 0; t < threads.Length; t++)
+		{
+			string prefix = "parallel" + t + "-";
+			threads[t] = new Thread(delegate()
+			{
+				try
+				{
+					for (int i = 0; i < 2000; i++)
+					{
+						TaskProgress progress = new TaskProgress();
+						progress.TaskKey = prefix + i;
+						TaskManager.RegisterTaskStart(progress);
+					}
+				}
+				catch (Exception ex)
+				{
+					failure = ex;
+				}
+			});
+			threads[t].Start();
+		}
+		foreach (Thread thread in threads)
+		{
+			thread.Join();
+		}
+		Assert.Null(failure);
 	}
 
 	[Fact]
