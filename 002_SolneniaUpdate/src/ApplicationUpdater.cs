@@ -568,7 +568,7 @@ namespace Solnenia.Update
             {
                 try
                 {
-                    DirectoryInfo appsDir = new DirectoryInfo(SolneniaConfiguration.LocalSettings.Updater.BaseDirectory);
+                    DirectoryInfo appsDir = new DirectoryInfo(_config.Updater.BaseDirectory);
                     if (appsDir.Exists)
                     {
                         foreach (DirectoryInfo dir in appsDir.GetDirectories())
@@ -576,7 +576,7 @@ namespace Solnenia.Update
                             try
                             {
                                 Match ver = Regex.Match(dir.Name, @"[0-9]+\.[0-9]+\.[0-9]+\.[0-9]+");
-                                if (ver.Success && dir.Name != SolneniaConfiguration.LocalSettings.InstalledVersion)
+                                if (ver.Success && dir.Name != _config.InstalledVersion)
                                 {
                                     dir.Delete(true);
                                 }
@@ -595,7 +595,7 @@ namespace Solnenia.Update
         {
             try
             {
-                DirectoryInfo appsDir = new DirectoryInfo(SolneniaConfiguration.LocalSettings.Updater.BaseDirectory);
+                DirectoryInfo appsDir = new DirectoryInfo(_config.Updater.BaseDirectory);
                 if (appsDir.Exists)
                 {
                     foreach (DirectoryInfo dir in appsDir.GetDirectories())
@@ -604,7 +604,10 @@ namespace Solnenia.Update
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                throw new Exception("Error removing the application directories", ex);
+            }
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Solnenia.Services;
 using Solnenia.Update;
 using Xunit;
 
@@ -19,6 +20,7 @@ public class ApplicationUpdaterTests : IDisposable
 	private string _stubs;
 	private Process _server;
 	private string _output;
+	private int _port = FreePort();
 
 	public ApplicationUpdaterTests()
 	{
@@ -41,9 +43,8 @@ public class ApplicationUpdaterTests : IDisposable
 		File.WriteAllText(Srv("Root.txt"), "root");
 		File.WriteAllText(Srv("Extras.txt"), "extras");
 
-		int port = FreePort();
-		File.WriteAllText(App("Solnenia.exe.config"), Config("", "<updaterConfiguration updateLocation='http://127.0.0.1:" + port + "' /><moduleSubscriptions><add name='Shared' installedVersion='1.0.0.0' /></moduleSubscriptions>"));
-		ProcessStartInfo server = new ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1 --directory " + Path.Combine(_root, "srv"));
+		File.WriteAllText(App("Solnenia.exe.config"), Config("", "<updaterConfiguration updateLocation='http://127.0.0.1:" + _port + "' /><moduleSubscriptions><add name='Shared' installedVersion='1.0.0.0' /></moduleSubscriptions>"));
+		ProcessStartInfo server = new ProcessStartInfo("python3", "-m http.server " + _port + " --bind 127.0.0.1 --directory " + Path.Combine(_root, "srv"));
 		server.UseShellExecute = false;
 		server.RedirectStandardError = true;
 		_server = Process.Start(server);
@@ -51,7 +52,7 @@ public class ApplicationUpdaterTests : IDisposable
 		{
 			try
 			{
-				new TcpClient("127.0.0.1", port).Close();
+				new TcpClient("127.0.0.1", _port).Close();
 				break;
 			}
 			catch (SocketException)
@@ -180,6 +181,32 @@ public class ApplicationUpdaterTests : IDisposable
 		Assert.Contains("Error downloading", File.ReadAllText(App("Solnenia.log")));
 		Assert.False(File.Exists(App("updating.txt")));
 		Assert.False(Directory.Exists(Path.Combine(_root, "sc")));
+	}
+
+	[Fact]
+	public void AForcedRunWithAConfigOfItsOwnKeepsTheVersionItInstalled()
+	{
+		// A config of its own is not written back, so the program's config still names 1.0.0.0.
+		string bin = AppDomain.CurrentDomain.BaseDirectory;
+		File.WriteAllText(Srv("SolneniaManifest.xml"), "<solneniaManifest availableVersion='5.0.0.1'><services /><modules><module name='Custom' version='5.0.0.1' type='Core'><files><file name='Extras.txt' /></files></module></modules></solneniaManifest>");
+		Directory.CreateDirectory(Path.Combine(bin, "5.0.0.0"));
+		ApplicationUpdater updater = new ApplicationUpdater(SolneniaConfiguration.Create(Config("", "<updaterConfiguration updateLocation='http://127.0.0.1:" + _port + "' />")));
+		updater.ForceReinstall = true;
+		try
+		{
+			updater.RunUpdater();
+			Assert.True(File.Exists(Path.Combine(bin, "5.0.0.1/Extras.txt")));
+			Assert.False(Directory.Exists(Path.Combine(bin, "5.0.0.0")));
+		}
+		finally
+		{
+			foreach (string dir in new string[] { "5.0.0.0", "5.0.0.1" })
+			{
+				if (Directory.Exists(Path.Combine(bin, dir)))
+					Directory.Delete(Path.Combine(bin, dir), true);
+			}
+			File.Delete(Path.Combine(bin, "srv.tmp"));
+		}
 	}
 
 	[Theory]
